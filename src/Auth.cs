@@ -226,12 +226,12 @@ namespace KiwiLauncher
                 var r = rw as Dictionary<string, object>;
                 if (r != null)
                 {
-                    object rb, rx, items;
+                    object roubles, xp, items;
                     // The pieces are joined in this order: roubles, XP, items. For example,
                     // roubles 1500, xp 200 and items [{id "medkit", count 3}] give "1,500 RUB, 200
                     // XP, medkit x3". The group separator follows the current culture.
-                    if (r.TryGetValue("roubles", out rb) && rb != null) parts.Add(Convert.ToInt64(rb).ToString("N0") + " RUB");
-                    if (r.TryGetValue("xp", out rx) && rx != null) parts.Add(Convert.ToInt64(rx).ToString("N0") + " XP");
+                    if (r.TryGetValue("roubles", out roubles) && roubles != null) parts.Add(Convert.ToInt64(roubles).ToString("N0") + " RUB");
+                    if (r.TryGetValue("xp", out xp) && xp != null) parts.Add(Convert.ToInt64(xp).ToString("N0") + " XP");
                     if (r.TryGetValue("items", out items))
                     {
                         var seq = items as System.Collections.IEnumerable;
@@ -240,10 +240,10 @@ namespace KiwiLauncher
                             {
                                 var row = it as Dictionary<string, object>;
                                 if (row == null) continue;
-                                int count; object c2;
+                                int count; object c;
                                 // A missing count means 1, and a count of 1 or less gets no "x"
                                 // suffix.
-                                count = row.TryGetValue("count", out c2) && c2 != null ? Convert.ToInt32(c2) : 1;
+                                count = row.TryGetValue("count", out c) && c != null ? Convert.ToInt32(c) : 1;
                                 parts.Add(Str(row, "id") + (count > 1 ? " x" + count : ""));
                             }
                     }
